@@ -1,0 +1,198 @@
+/*
+ * Posts call status events and test messages as JSON to the configured web endpoint, adding the
+ * enabled custom headers. Status events are chained on one task, so they are sent one at a time in
+ * call order without the caller waiting, and failures are only logged. The test methods instead
+ * send at once and return a readable result, optionally checking the response status and headers.
+ */
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using System.Net.Http.Headers;
+using HelixPhone.Models;
+using static HelixPhone.AppJson;
+
+namespace HelixPhone.Services;
+
+public sealed class WebhookService
+{
+    private static readonly HttpClient Client = new() { Timeout = System.TimeSpan.FromSeconds(30) };
+    private readonly SettingsService _settings;
+    private readonly LogService _log;
+    private readonly object _queueGate = new();
+    /// <summary>
+    /// Tail of the send chain. Each new post continues from it under the lock, which keeps events
+    /// in order.
+    /// </summary>
+    private Task _queue = Task.CompletedTask;
+
+    public WebhookService(SettingsService settings, LogService log)
+    {
+        _settings = settings;
+        _log = log;
+    }
+
+    public void FireStatusChange(string status, string? direction, string? number, string? name,
+        string? callId, string? extension, int duration = 0)
+    {
+        // Nothing is sent until the settings are complete.
+        if (!_settings.IsComplete)
+            return;
+        // An inbound call that has just connected is reported as incoming_call. Every other change
+        // is a status_change.
+        string event_ = status == "on_call" && direction == "inbound" ? "incoming_call" : "status_change";
+        var data = new
+        {
+            event_ = event_,
+            status,
+            timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+            extension = extension ?? "",
+            callerNumber = number,
+            callerName = name,
+            direction,
+            callId,
+            duration,
+            device = new { app = "HelixPhone" }
+        };
+        Send(data);
+    }
+
+    public void SendTest(string text)
+    {
+        Send(new { event_ = "test", status = "available", message = text,
+            timestamp = DateTime.UtcNow.ToString("o") });
+    }
+
+    private void Send(object data)
+    {
+        // Settings are read when the event is queued, so a later settings change does not alter
+        // events already waiting.
+        AppSettings settings = _settings.GetSettings();
+        lock (_queueGate)
+            _queue = _queue.ContinueWith(
+                _ => SendAsync(settings, data),
+                TaskScheduler.Default).Unwrap();
+    }
+
+    private async Task SendAsync(AppSettings settings, object data)
+    {
+        try
+        {
+            string payload = Data.Serialize(data);
+            var request = new HttpRequestMessage(HttpMethod.Post, settings.WebhookUrl)
+            {
+                Content = new StringContent(payload, Encoding.UTF8, "application/json")
+            };
+            foreach (var h in settings.Headers)
+            {
+                if (h.Enabled)
+                    request.Headers.TryAddWithoutValidation(h.Name, h.Value);
+            }
+            var response = await Client.SendAsync(request);
+            if (!response.IsSuccessStatusCode)
+                _log.Warn($"Webhook response {(int)response.StatusCode}");
+            else if (data is not { } payloadData ||
+                payloadData.GetType().GetProperty("event_")?.GetValue(payloadData) as string != "test")
+                _log.Debug("Webhook sent");
+        }
+        catch (Exception ex)
+        {
+            _log.Error("Webhook failed", ex);
+        }
+    }
+
+    public Task<string> TestAsync(string? text, HttpStatusCode? expectedStatus,
+        System.Collections.Generic.Dictionary<string, string>? expectedHeaders)
+    {
+        var settings = _settings.GetSettings();
+        var data = new { event_ = "test", status = "available", testMessage = text,
+            timestamp = DateTime.UtcNow.ToString("o") };
+        return TestAsync(settings, data, expectedStatus, expectedHeaders);
+    }
+
+    public Task<string> TestStatusChangeAsync(HttpStatusCode? expectedStatus,
+        System.Collections.Generic.Dictionary<string, string>? expectedHeaders)
+    {
+        var settings = _settings.GetSettings();
+        // Seed for ids(): the current ticks times 31, then XORed with the process id.
+        ulong id = (ulong)DateTimeOffset.UtcNow.Ticks * 31ul ^ Convert.ToUInt64(Environment.ProcessId);
+        var data = new
+        {
+            event_ = "status_change",
+            status = "on_call",
+            timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+            extension = settings.Sip.Username,
+            callerNumber = "5551234567",
+            callerName = "HelixPhone Test",
+            direction = "inbound",
+            callId = string.Concat((ids() ^ Convert.ToUInt64(DateTime.UtcNow.Ticks)).ToString("X16"), "-",
+                (ids() ^ ~Convert.ToUInt64(Environment.CurrentManagedThreadId)).ToString("X16")),
+            duration = (int?)null,
+            device = new { app = "HelixPhone" }
+        };
+        return TestAsync(settings, data, expectedStatus, expectedHeaders);
+
+        // Xorshift step on the shared seed. Each call advances it, so the two halves differ.
+        ulong ids()
+        {
+            id ^= id << 13;
+            id ^= id >> 7;
+            id ^= id << 17;
+            return id;
+        }
+    }
+
+    private async Task<string> TestAsync(AppSettings settings, object data, HttpStatusCode? expectedStatus,
+        System.Collections.Generic.Dictionary<string, string>? expectedHeaders)
+    {
+        try
+        {
+            string payload = Data.Serialize(data);
+            var request = new HttpRequestMessage(HttpMethod.Post, settings.WebhookUrl)
+            {
+                Content = new StringContent(payload, Encoding.UTF8, "application/json")
+            };
+            foreach (var h in settings.Headers)
+                if (h.Enabled)
+                    request.Headers.TryAddWithoutValidation(h.Name, h.Value);
+            var response = await Client.SendAsync(request);
+            // A null expected status or header set skips that check. The body preview is cut to
+            // 300 characters plus "...".
+            bool statusOk = expectedStatus is null || response.StatusCode == expectedStatus;
+            bool headersOk = expectedHeaders is null || VerifyResponseHeaders(response.Headers, expectedHeaders);
+            string body = await response.Content.ReadAsStringAsync();
+            string preview = body.Length <= 300 ? body : body[..300] + "...";
+            string status = statusOk && headersOk ? "Success" : "Verification failed";
+            return $"{status}: HTTP {(int)response.StatusCode}\n\n{preview}";
+        }
+        catch (Exception ex)
+        {
+            _log.Error("Webhook test failed", ex);
+            return $"Failed: {ex.Message}";
+        }
+    }
+
+    /// <summary>
+    /// Each expected header must be present and have at least one value that matches exactly, with
+    /// case taken into account. An empty expectation set passes.
+    /// </summary>
+    private static bool VerifyResponseHeaders(HttpResponseHeaders headers,
+        System.Collections.Generic.Dictionary<string, string> expected)
+    {
+        foreach (var item in expected)
+        {
+            if (!headers.TryGetValues(item.Key, out IEnumerable<string>? values))
+                return false;
+            bool match = false;
+            foreach (string value in values)
+            {
+                match |= string.Equals(value, item.Value, StringComparison.Ordinal);
+            }
+            if (!match)
+                return false;
+        }
+        return true;
+    }
+}
