@@ -129,14 +129,14 @@ internal sealed class CallController
     public bool DialExpired(CallLeg leg)
     {
         if (!Owns(leg) || leg.State is not (LegState.Calling or LegState.Ringing)) return false;
-        End(leg, "unanswered", signal: true);
+        End(leg, "unanswered", hangup: true);
         return true;
     }
 
     public bool FinishBlindTransfer(CallLeg leg, bool confirmed)
     {
         if (!Owns(leg)) return false;
-        if (confirmed) End(leg, "answered", signal: true);
+        if (confirmed) End(leg, "answered", hangup: true);
         return true;
     }
 
@@ -152,7 +152,7 @@ internal sealed class CallController
     public void Failed(CallLeg leg, int? status) =>
         End(leg, status switch { 486 => "busy", 487 => "cancelled", _ => "failed" });
 
-    public void End(CallLeg leg, string disposition, bool signal = false)
+    public void End(CallLeg leg, string disposition, bool hangup = false)
     {
         if (!Owns(leg)) return;
         var oldState = leg.State;
@@ -162,7 +162,7 @@ internal sealed class CallController
         if (Consulting) Other?.Transfer?.End(false);
         try
         {
-            if (signal)
+            if (hangup)
             {
                 // A connected leg is hung up, an unconnected outbound leg has its invite
                 // cancelled, and an unconnected inbound leg is rejected.

@@ -20,9 +20,9 @@ internal abstract class CallLeg(string id, string number, string name, bool inbo
     public string Party => string.IsNullOrEmpty(Name) ? Number : $"{Name} ({Number})";
     public bool Inbound { get; } = inbound;
     /// <summary>
-    /// Inbound legs start as Ringing, outbound ones as Dialing.
+    /// Inbound legs start as Incoming, outbound ones as Calling.
     /// </summary>
-    public LegState State { get; set; } = inbound ? LegState.Ringing : LegState.Dialing;
+    public LegState State { get; set; } = inbound ? LegState.Incoming : LegState.Calling;
     /// <summary>
     /// Set once, in UTC, when the leg object is created.
     /// </summary>
@@ -40,4 +40,16 @@ internal abstract class CallLeg(string id, string number, string name, bool inbo
     public abstract void Reject();
     public abstract void StartRecording();
     public abstract void Finish();
+}
+
+internal enum LegState
+{
+    /// <summary>An inbound leg ringing here, not yet answered.</summary>
+    Incoming,
+    /// <summary>An outbound leg whose INVITE is out, before the far end rings.</summary>
+    Calling,
+    Ringing,
+    Answering,
+    Connected,
+    Ended
 }

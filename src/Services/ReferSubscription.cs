@@ -18,7 +18,7 @@ internal sealed class ReferSubscription
     public int CSeq { get; private set; }
     public Task<bool> Result => _result.Task;
 
-    public void End(bool result) => _result.TrySetResult(result);
+    public void End(bool connected) => _result.TrySetResult(connected);
 
     public async Task<bool> WaitAsync(TimeSpan timeout)
     {

@@ -57,3 +57,16 @@ internal sealed class RegistrationState
         _delay = 1;
     }
 }
+
+/// <summary>What a registration success means for the caller.</summary>
+internal enum RegistrationUpdate
+{
+    /// <summary>The result belongs to a stale attempt.</summary>
+    Ignored,
+    /// <summary>Already registered: only the binding was refreshed.</summary>
+    Renewed,
+    /// <summary>Newly registered while a call is in progress.</summary>
+    InCall,
+    /// <summary>Newly registered with no call.</summary>
+    Idle
+}

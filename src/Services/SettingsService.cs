@@ -49,6 +49,13 @@ public sealed class SettingsService
     internal string RecordingDirectory =>
         Path.Combine(Path.GetDirectoryName(_file)!, "recordings");
 
+    /// <summary>
+    /// True once a webhook endpoint is saved as an absolute http or https URL.
+    /// </summary>
+    internal bool IsComplete =>
+        Uri.TryCreate(GetSettings().Webhook.EndpointUrl, UriKind.Absolute, out var url) &&
+        (url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps);
+
     public AppSettings GetSettings()
     {
         return Access(null);

@@ -3,6 +3,8 @@
  * enabled custom headers. Status events are chained on one task, so they are sent one at a time in
  * call order without the caller waiting, and failures are only logged. The test methods instead
  * send at once and return a readable result, optionally checking the response status and headers.
+ * Once started, a heartbeat repeats the last reported status every 60 seconds through the same
+ * queue.
  */
 using System;
 using System.Collections.Generic;
@@ -11,12 +13,16 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Net.Http.Headers;
+using System.Threading;
 using HelixPhone.Models;
-using static HelixPhone.AppJson;
 
 namespace HelixPhone.Services;
 
-public sealed class WebhookService
+// Imported inside the namespace, so that Data names AppJson.Data rather than the HelixPhone.Data
+// namespace.
+using static HelixPhone.AppJson;
+
+public sealed class WebhookService : IDisposable
 {
     private static readonly HttpClient Client = new() { Timeout = System.TimeSpan.FromSeconds(30) };
     private readonly SettingsService _settings;
@@ -27,6 +33,13 @@ public sealed class WebhookService
     /// in order.
     /// </summary>
     private Task _queue = Task.CompletedTask;
+    private Timer? _heartbeat;
+    /// <summary>
+    /// What the last FireStatusChange reported, repeated by each heartbeat.
+    /// </summary>
+    private string _lastStatus = "offline", _lastExtension = "";
+
+    internal TimeSpan HeartbeatPeriod { get; set; } = TimeSpan.FromSeconds(60);
 
     public WebhookService(SettingsService settings, LogService log)
     {
@@ -37,6 +50,8 @@ public sealed class WebhookService
     public void FireStatusChange(string status, string? direction, string? number, string? name,
         string? callId, string? extension, int duration = 0)
     {
+        _lastStatus = status;
+        _lastExtension = extension ?? "";
         // Nothing is sent until the settings are complete.
         if (!_settings.IsComplete)
             return;
@@ -57,6 +72,45 @@ public sealed class WebhookService
             device = new { app = "HelixPhone" }
         };
         Send(data);
+    }
+
+    /// <summary>
+    /// Starts the heartbeat timer; a second call leaves the running timer alone.
+    /// </summary>
+    public void StartHeartbeat()
+    {
+        lock (_queueGate)
+            _heartbeat ??= new Timer(_ => Heartbeat(), null, HeartbeatPeriod, HeartbeatPeriod);
+    }
+
+    private void Heartbeat()
+    {
+        try
+        {
+            if (!_settings.IsComplete)
+                return;
+            Send(new
+            {
+                event_ = "heartbeat",
+                status = _lastStatus,
+                timestamp = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"),
+                extension = _lastExtension,
+                device = new { app = "HelixPhone" }
+            });
+        }
+        catch (Exception ex)
+        {
+            _log.Error("Webhook heartbeat", ex);
+        }
+    }
+
+    public void Dispose()
+    {
+        lock (_queueGate)
+        {
+            _heartbeat?.Dispose();
+            _heartbeat = null;
+        }
     }
 
     public void SendTest(string text)
@@ -81,11 +135,13 @@ public sealed class WebhookService
         try
         {
             string payload = Data.Serialize(data);
-            var request = new HttpRequestMessage(HttpMethod.Post, settings.WebhookUrl)
+            var request = new HttpRequestMessage(HttpMethod.Post, settings.Webhook.EndpointUrl)
             {
                 Content = new StringContent(payload, Encoding.UTF8, "application/json")
             };
-            foreach (var h in settings.Headers)
+            if (!string.IsNullOrWhiteSpace(settings.Webhook.ApiKey))
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.Webhook.ApiKey);
+            foreach (var h in settings.Webhook.Headers)
             {
                 if (h.Enabled)
                     request.Headers.TryAddWithoutValidation(h.Name, h.Value);
@@ -150,11 +206,13 @@ public sealed class WebhookService
         try
         {
             string payload = Data.Serialize(data);
-            var request = new HttpRequestMessage(HttpMethod.Post, settings.WebhookUrl)
+            var request = new HttpRequestMessage(HttpMethod.Post, settings.Webhook.EndpointUrl)
             {
                 Content = new StringContent(payload, Encoding.UTF8, "application/json")
             };
-            foreach (var h in settings.Headers)
+            if (!string.IsNullOrWhiteSpace(settings.Webhook.ApiKey))
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", settings.Webhook.ApiKey);
+            foreach (var h in settings.Webhook.Headers)
                 if (h.Enabled)
                     request.Headers.TryAddWithoutValidation(h.Name, h.Value);
             var response = await Client.SendAsync(request);

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Windows.Input;
 using HelixPhone.Models;
 using HelixPhone.Services;
