@@ -9,6 +9,7 @@
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -120,23 +121,32 @@ public partial class MainWindow : Window
             UserStatus.Offline => Color.FromArgb(0x58, 0x5B, 0x70),
             _ => Color.FromArgb(0xA6, 0xE3, 0xA1)
         };
+        var replaced = _trayIcon.Icon;
         _trayIcon.Icon = CreateTrayIcon(color);
+        replaced?.Dispose();
     }
 
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(IntPtr handle);
+
     /// <summary>
-    /// Draws a 16x16 filled circle, inset one pixel and outlined in a dark colour, then wraps the
-    /// bitmap's icon handle.
+    /// Draws a 16x16 filled circle, inset one pixel and outlined in a dark colour, then copies the
+    /// bitmap's icon into one that owns its handle; the bitmap and its own handle are freed.
     /// </summary>
     private static Icon CreateTrayIcon(Color color)
     {
-        var bmp = new Bitmap(16, 16);
+        using var bmp = new Bitmap(16, 16);
         using var g = Graphics.FromImage(bmp);
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using var brush = new SolidBrush(color);
         g.FillEllipse(brush, 1, 1, 14, 14);
         using var borderPen = new Pen(Color.FromArgb(0x1e, 0x1e, 0x2e), 1f);
         g.DrawEllipse(borderPen, 1, 1, 14, 14);
-        return System.Drawing.Icon.FromHandle(bmp.GetHicon());
+        var handle = bmp.GetHicon();
+        using var wrapper = System.Drawing.Icon.FromHandle(handle);
+        var icon = (Icon)wrapper.Clone();
+        DestroyIcon(handle);
+        return icon;
     }
 
     private void ShowFromTray()

@@ -1,10 +1,10 @@
 /*
  * Stand-in for SIPSorcery's media parts and for SIPSorceryMedia.Abstractions and
  * SIPSorceryMedia.Windows (not served by the package registry). Audio formats, the RTP packet
- * reader and the decoder work for real: L16 and PCM_S16LE are decoded here and G.722 by NAudio's
- * G722Codec. GSM, which no served package decodes, gives silence of the frame's length. The media
- * session, the RTP channel and the Windows audio endpoint open no socket and no device: they only
- * let HelixPhone's code run.
+ * reader and the decoder work for real: L16 and PCM_S16LE are decoded here, G.711 (PCMU, PCMA) by
+ * NAudio's MuLawDecoder and ALawDecoder and G.722 by its G722Codec. GSM, which no served package
+ * decodes, gives silence of the frame's length. The media session, the RTP channel and the Windows
+ * audio endpoint open no socket and no device: they only let HelixPhone's code run.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -14,7 +14,7 @@ using SIPSorceryMedia.Abstractions;
 
 namespace SIPSorceryMedia.Abstractions
 {
-    public enum AudioCodecsEnum { GSM, G722, L16, PCM_S16LE }
+    public enum AudioCodecsEnum { PCMU, GSM, PCMA, G722, L16, PCM_S16LE }
 
     public readonly record struct AudioFormat(AudioCodecsEnum Codec, int FormatID, int ClockRate = 8000);
 
@@ -43,6 +43,10 @@ namespace SIPSorcery.Media
                 case AudioCodecsEnum.PCM_S16LE:
                     return Enumerable.Range(0, encodedSample.Length / 2)
                         .Select(i => (short)(encodedSample[2 * i + 1] << 8 | encodedSample[2 * i])).ToArray();
+                case AudioCodecsEnum.PCMU:
+                    return encodedSample.Select(MuLawDecoder.MuLawToLinearSample).ToArray();
+                case AudioCodecsEnum.PCMA:
+                    return encodedSample.Select(ALawDecoder.ALawToLinearSample).ToArray();
                 case AudioCodecsEnum.G722:
                     var samples = new short[encodedSample.Length * 2];
                     var count = _g722Codec.Decode(_g722, samples, encodedSample, encodedSample.Length);

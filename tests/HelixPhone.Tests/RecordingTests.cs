@@ -53,6 +53,13 @@ public sealed class RecordingTests : IDisposable
     }
 
     [Fact]
+    public void G711PacketsDecodeToTheirSamples()
+    {
+        Assert.Equal([32124, -32124], CallRecordingService.Decode(new AudioEncoder(), new AudioFormat(AudioCodecsEnum.PCMU, 0), [0x80, 0x00]));
+        Assert.Equal([32256, -32256], CallRecordingService.Decode(new AudioEncoder(), new AudioFormat(AudioCodecsEnum.PCMA, 8), [0xAA, 0x2A]));
+    }
+
+    [Fact]
     public void NothingIsWrittenWhenRecordingIsOff()
     {
         var recorder = Recorder(enabled: false, _upload.Url);
