@@ -60,7 +60,8 @@ internal sealed class CallRecordingService(RecordingSettings config, LogService 
         catch (Exception ex) { _log.Error("Start recording", ex); }
     }
     public static bool Supported(AudioFormat format) => format.Codec is
-        AudioCodecsEnum.PCMU or AudioCodecsEnum.PCMA or AudioCodecsEnum.GSM or AudioCodecsEnum.G722 or AudioCodecsEnum.L16 or AudioCodecsEnum.PCM_S16LE;
+        AudioCodecsEnum.PCMU or AudioCodecsEnum.PCMA or
+        AudioCodecsEnum.GSM or AudioCodecsEnum.G722 or AudioCodecsEnum.L16 or AudioCodecsEnum.PCM_S16LE;
 
     internal static short[] Decode(AudioEncoder decoder, AudioFormat format, byte[] payload)
     {
