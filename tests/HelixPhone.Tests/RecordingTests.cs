@@ -84,6 +84,9 @@ public sealed class RecordingTests : IDisposable
         Assert.StartsWith("multipart/form-data", upload.Headers["Content-Type"]);
         Assert.Contains("filename=1555_1001_", upload.Body);
         Assert.Contains("audio/wav", upload.Body);
+        // The success is logged into the test folder after the reply, so it is awaited before cleanup.
+        Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(_folder, "*.log")
+            .Any(file => File.ReadAllText(file).Contains("Recording uploaded (200)")), 5000));
     }
 
     [Fact]
