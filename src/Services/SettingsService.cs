@@ -31,7 +31,7 @@ public sealed class SettingsService
 
     public SettingsService()
         : this(Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "HelixPhone",
             "settings.json"))
     {
@@ -75,20 +75,20 @@ public sealed class SettingsService
         try
         {
             var document = Read();
-            var migrate = ConvertRoundA(document);
+            var migrate = MigrateAccounts(document);
             var changed = migrate;
             foreach (var (container, name) in Secrets(document))
             {
                 // A plain string is left for deserialization as it is, but a non-empty one marks
                 // the settings changed so that Write stores it sealed.
-                if (container[name] is not JsonObject sealed0)
+                if (container[name] is not JsonObject sealedSecret)
                 {
                     var legacy = container[name]?.GetValue<string>();
                     if (legacy is { Length: > 0 }) changed = true;
                     continue;
                 }
 
-                var protectedValue = sealed0["CurrentUser"]?.GetValue<string>();
+                var protectedValue = sealedSecret["CurrentUser"]?.GetValue<string>();
                 // A sealed secret is an object holding the base64 DPAPI blob under CurrentUser,
                 // and one without it stops the whole load.
                 if (protectedValue is null) throw new JsonException("Unreadable saved password.");
@@ -135,7 +135,7 @@ public sealed class SettingsService
     /// when none matches, minus its id and label. For example, "b" with accounts a and b copies b.
     /// It returns true even for an empty array, so the old keys are dropped on save.
     /// </summary>
-    static bool ConvertRoundA(JsonObject document)
+    static bool MigrateAccounts(JsonObject document)
     {
         if (!document.ContainsKey("SipAccounts")) return false;
         var accounts = document["SipAccounts"]?.AsArray()
@@ -163,8 +163,8 @@ public sealed class SettingsService
             // Because the name comes from the SHA-256 of the content, archiving identical bytes
             // again targets the same file, which AtomicWrite replaces.
             var archive = _file + ".round-a-" + Convert.ToHexString(SHA256.HashData(original)) + ".dpapi";
-            var sealed0 = ProtectedData.Protect(original, null, DataProtectionScope.CurrentUser);
-            AtomicWrite(archive, stream => stream.Write(sealed0));
+            var sealedArchive = ProtectedData.Protect(original, null, DataProtectionScope.CurrentUser);
+            AtomicWrite(archive, stream => stream.Write(sealedArchive));
         }
         finally { CryptographicOperations.ZeroMemory(original); }
     }
