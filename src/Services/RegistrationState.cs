@@ -31,11 +31,11 @@ internal sealed class RegistrationState
         if (!Current(generation)) return RegistrationUpdate.Ignored;
         // A success while already registered reports a renewal; otherwise the result tells whether
         // a call is in progress.
-        var warn = Registered;
+        var renewed = Registered;
         Registered = true;
         Status = "Registered";
         _delay = 1;
-        return warn ? RegistrationUpdate.Renewed : inCall ? RegistrationUpdate.InCall : RegistrationUpdate.Idle;
+        return renewed ? RegistrationUpdate.Renewed : inCall ? RegistrationUpdate.InCall : RegistrationUpdate.Idle;
     }
 
     public TimeSpan? Lost(int generation)
