@@ -24,7 +24,7 @@ using static HelixPhone.AppJson;
 
 public sealed class WebhookService : IDisposable
 {
-    private static readonly HttpClient Client = new() { Timeout = System.TimeSpan.FromSeconds(30) };
+    private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(30) };
     private readonly SettingsService _settings;
     private readonly LogService _log;
     private readonly object _queueGate = new();
@@ -149,8 +149,7 @@ public sealed class WebhookService : IDisposable
             var response = await Client.SendAsync(request);
             if (!response.IsSuccessStatusCode)
                 _log.Warn($"Webhook response {(int)response.StatusCode}");
-            else if (data is not { } payloadData ||
-                payloadData.GetType().GetProperty("event_")?.GetValue(payloadData) as string != "test")
+            else if (data.GetType().GetProperty("event_")?.GetValue(data) as string != "test")
                 _log.Debug("Webhook sent");
         }
         catch (Exception ex)
@@ -160,7 +159,7 @@ public sealed class WebhookService : IDisposable
     }
 
     public Task<string> TestAsync(string? text, HttpStatusCode? expectedStatus,
-        System.Collections.Generic.Dictionary<string, string>? expectedHeaders)
+        Dictionary<string, string>? expectedHeaders)
     {
         var settings = _settings.GetSettings();
         var data = new { event_ = "test", status = "available", testMessage = text,
@@ -169,11 +168,11 @@ public sealed class WebhookService : IDisposable
     }
 
     public Task<string> TestStatusChangeAsync(HttpStatusCode? expectedStatus,
-        System.Collections.Generic.Dictionary<string, string>? expectedHeaders)
+        Dictionary<string, string>? expectedHeaders)
     {
         var settings = _settings.GetSettings();
-        // Seed for ids(): the current ticks times 31, then XORed with the process id.
-        ulong id = (ulong)DateTimeOffset.UtcNow.Ticks * 31ul ^ Convert.ToUInt64(Environment.ProcessId);
+        // Seed for nextId(): the current ticks times 31, then XORed with the process id.
+        ulong seed = (ulong)DateTimeOffset.UtcNow.Ticks * 31ul ^ Convert.ToUInt64(Environment.ProcessId);
         var data = new
         {
             event_ = "status_change",
@@ -183,25 +182,25 @@ public sealed class WebhookService : IDisposable
             callerNumber = "5551234567",
             callerName = "HelixPhone Test",
             direction = "inbound",
-            callId = string.Concat((ids() ^ Convert.ToUInt64(DateTime.UtcNow.Ticks)).ToString("X16"), "-",
-                (ids() ^ ~Convert.ToUInt64(Environment.CurrentManagedThreadId)).ToString("X16")),
+            callId = string.Concat((nextId() ^ Convert.ToUInt64(DateTime.UtcNow.Ticks)).ToString("X16"), "-",
+                (nextId() ^ ~Convert.ToUInt64(Environment.CurrentManagedThreadId)).ToString("X16")),
             duration = (int?)null,
             device = new { app = "HelixPhone" }
         };
         return TestAsync(settings, data, expectedStatus, expectedHeaders);
 
         // Xorshift step on the shared seed. Each call advances it, so the two halves differ.
-        ulong ids()
+        ulong nextId()
         {
-            id ^= id << 13;
-            id ^= id >> 7;
-            id ^= id << 17;
-            return id;
+            seed ^= seed << 13;
+            seed ^= seed >> 7;
+            seed ^= seed << 17;
+            return seed;
         }
     }
 
     private async Task<string> TestAsync(AppSettings settings, object data, HttpStatusCode? expectedStatus,
-        System.Collections.Generic.Dictionary<string, string>? expectedHeaders)
+        Dictionary<string, string>? expectedHeaders)
     {
         try
         {
@@ -237,7 +236,7 @@ public sealed class WebhookService : IDisposable
     /// case taken into account. An empty expectation set passes.
     /// </summary>
     private static bool VerifyResponseHeaders(HttpResponseHeaders headers,
-        System.Collections.Generic.Dictionary<string, string> expected)
+        Dictionary<string, string> expected)
     {
         foreach (var item in expected)
         {
