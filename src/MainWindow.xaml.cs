@@ -89,8 +89,7 @@ public partial class MainWindow : Window
                 {
                     if (_trayIcon != null)
                     {
-                        var reg = _viewModel.RegistrationStatus;
-                        _trayIcon.Text = $"HelixPhone - {_viewModel.StatusText}\n{reg}";
+                        _trayIcon.Text = $"HelixPhone - {_viewModel.StatusText}\n{_viewModel.RegistrationStatus}";
                         UpdateTrayIconColor();
                     }
                 }
@@ -213,7 +212,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Window_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
+    private void Window_Closing(object? sender, CancelEventArgs e)
     {
         if (!_forceClose && _viewModel?.SettingsVM.CloseToTray is true)
         {
