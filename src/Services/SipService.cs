@@ -146,7 +146,7 @@ public sealed class SipService : IDisposable
                 // The Replaces value is read before the leg is built, because IncomingAsync needs
                 // it to decide whether this call takes over an existing one. The leg is built from
                 // a copy of the request, and the received object has its Replaces header cleared.
-                string replaces = request.Header.Replaces;
+                string? replaces = request.Header.Replaces;
                 if (!string.IsNullOrWhiteSpace(replaces))
                 {
                     var invitation = request.Copy();
@@ -417,7 +417,7 @@ public sealed class SipService : IDisposable
         return false;
     }
 
-    internal void Reject(CallLeg leg)
+    internal void Reject(CallLeg? leg)
     {
         // Only a leg that is still ringing inbound can be rejected. Any other state leaves the leg
         // alone.
